@@ -44,7 +44,7 @@ namespace GalviTro
             m_UserName = UserName;
             m_Pwd = Password;
             m_PluginLocation = Location;
-            m_AppDomain = AppDomain.CurrentDomain;
+            m_AppDomain = AppDomain.CreateDomain(UserName);
         }
 
         public bool LoadPluginsFromFileSystem(string PluginLocation)
@@ -106,10 +106,16 @@ namespace GalviTro
         public void Unload()
         {
             AppDomain.Unload(m_AppDomain);
+
+            // The user stays known: leave it ready for a later Initialize.
+            m_AppDomain = AppDomain.CreateDomain(m_UserName);
+            m_PluginList.Clear();
+            m_PluginArray.Clear();
+            m_VDirManager = new GladVDirMgr();
         }
     }
 
-    class GladVDirMgr : IVirtualDirectoryMgr
+    class GladVDirMgr : MarshalByRefObject, IVirtualDirectoryMgr
     {
         private Hashtable m_VDirList = new Hashtable(50);
         private ArrayList m_VDirCfgList;
@@ -368,7 +374,7 @@ namespace GalviTro
             }
 
             ThreadStart newthread = new ThreadStart(ListenFunc);
-            new Thread(newthread).Start();
+            new Thread(newthread) { IsBackground = true }.Start();
 
             return true;
         }
@@ -450,6 +456,12 @@ namespace GalviTro
     {
         static void Main()
         {
+            if (Environment.UserInteractive == false)
+            {
+                ServiceBase.Run(new PluginSvc());
+                return;
+            }
+
             EventWaitHandle termination = new ManualResetEvent(false);
 
             MiniWebSvr svr = new MiniWebSvr();

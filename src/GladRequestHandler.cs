@@ -78,7 +78,7 @@ namespace GalviTro
                         }
                     }
 
-                } while (m_Closed == false && networkStream.DataAvailable);
+                } while (m_Closed == false && ReadDataTempSize > 0);
             }
             catch (Exception e)
             {
@@ -130,7 +130,10 @@ namespace GalviTro
         private Boolean ProcessRequest()
         {
             if (m_CurrentApp == null)
+            {
+                SendResponse(404, 0, null, 0, true);
                 return false;
+            }
 
             return m_CurrentApp.ProcessRequest();
         }

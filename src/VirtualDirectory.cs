@@ -5,7 +5,7 @@ using Tallanor.Plugin;
 
 namespace GalviTro
 {
-    class VirtualDirectory : IVirtualDirectory
+    class VirtualDirectory : MarshalByRefObject, IVirtualDirectory
     {
         NameValueCollection m_VDirCfg = new NameValueCollection();
         NameValueCollection m_SafeCardCfg = new NameValueCollection();

@@ -6,7 +6,7 @@ using System.Diagnostics;
 
 namespace GalviTro.WebApps
 {
-    class WebAppSpMgr : IGladWebApp, IStorageSessionCtx
+    class WebAppSpMgr : MarshalByRefObject, IGladWebApp, IStorageSessionCtx
     {
         private const int READDATABUFFERSIZE = 8 * 1024;
 

@@ -1,0 +1,20 @@
+using Xunit;
+
+namespace GalviTro.Tests
+{
+    public class ServiceTests
+    {
+        [Fact]
+        public void StartedServiceAnswersAndEndsOnSigterm()
+        {
+            using (RunningProgram program = new RunningProgram())
+            {
+                Assert.Equal(403, RunningProgram.Send("Uninitialize", "/system", "UserName: nobody\r\n").Status);
+
+                program.Terminate();
+                Assert.True(program.m_Process.WaitForExit(10000));
+                Assert.False(RunningProgram.IsListening());
+            }
+        }
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace GalviTro.Tests
+{
+    public class SpMgrTests : IDisposable
+    {
+        readonly RunningProgram m_Program = new RunningProgram();
+        readonly String m_User = "user" + Guid.NewGuid().ToString("N");
+        readonly String m_Docs = RunningProgram.NewFolder();
+        readonly String m_Sub;
+
+        public SpMgrTests()
+        {
+            m_Sub = Directory.CreateDirectory(Path.Combine(m_Docs, "sub")).FullName;
+            try
+            {
+                Response init = RunningProgram.Send("Initialize", "/system", "UserName: " + m_User + "\r\nPluginLocation: "
+                    + RunningProgram.PluginLocation + "\r\n", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)));
+                Assert.Equal(200, init.Status);
+            }
+            catch
+            {
+                m_Program.Dispose(); // xunit calls no Dispose when the constructor fails
+                throw;
+            }
+        }
+
+        public void Dispose()
+        {
+            m_Program.Dispose();
+        }
+
+        Response Send(String Method, String Uri, String Headers = "", byte[] Body = null)
+        {
+            return RunningProgram.Send(Method, "/spmgr" + Uri, "UserName: " + m_User + "\r\n" + Headers, Body);
+        }
+
+        [Fact]
+        public void MkcolMakesTheFolder()
+        {
+            Assert.Equal(200, Send("MKCOL", "/docs/made").Status);
+            Assert.True(Directory.Exists(Path.Combine(m_Docs, "made")));
+        }
+
+        [Fact]
+        public void PutStoresTheWholeBody()
+        {
+            byte[] data = new byte[3000000];
+            new Random(7).NextBytes(data);
+
+            Assert.Equal(201, Send("PUT", "/docs/sub/a.bin", "", data).Status);
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_Sub, "a.bin")));
+
+            Assert.Equal(201, Send("PUT", "/docs/sub/empty.bin").Status);
+            Assert.Equal(0, new FileInfo(Path.Combine(m_Sub, "empty.bin")).Length);
+        }
+
+        [Fact]
+        public void GetSendsTheFile()
+        {
+            byte[] data = new byte[200000];
+            new Random(8).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(m_Sub, "a.bin"), data);
+
+            Response get = Send("GET", "/docs/sub/a.bin");
+            Assert.Equal(200, get.Status);
+            Assert.Contains("Content-Length: 200000", get.Head);
+            Assert.Equal(data, get.Body);
+        }
+
+        [Fact]
+        public void ListGivesALinePerEntryOrEmpty()
+        {
+            Assert.Equal("{empty}", Send("LIST", "/docs/sub").Text);
+
+            String file = Path.Combine(m_Sub, "a.bin");
+            File.WriteAllBytes(file, new byte[3]);
+            String[] fields = Send("LIST", "/docs/sub").Text.Split('\t');
+            Assert.Equal("a.bin", fields[0]);
+            Assert.Equal(((Int32)File.GetAttributes(file)).ToString(), fields[1]);
+            Assert.Equal(File.GetLastWriteTimeUtc(file).ToFileTimeUtc().ToString(), fields[3]);
+            Assert.Equal(new[] { "3", "0", "0" }, new[] { fields[4], fields[5], fields[6] });
+        }
+
+        [Fact]
+        public void MoveMovesTheFileAndNeedsDstUri()
+        {
+            File.WriteAllText(Path.Combine(m_Sub, "a.bin"), "a");
+
+            Assert.Equal(200, Send("MOVE", "/docs/sub/a.bin", "DstUri: /docs/sub/b.bin\r\nOverwrite: True\r\n").Status);
+            Assert.False(File.Exists(Path.Combine(m_Sub, "a.bin")));
+            Assert.Equal("a", File.ReadAllText(Path.Combine(m_Sub, "b.bin")));
+
+            Assert.Equal(500, Send("MOVE", "/docs/sub/b.bin", "Overwrite: True\r\n").Status);
+        }
+
+        [Fact]
+        public void DeleteFileRemovesItThenFails()
+        {
+            File.WriteAllText(Path.Combine(m_Sub, "a.bin"), "a");
+
+            Response first = Send("DELETEFILE", "/docs/sub/a.bin");
+            Assert.Equal(200, first.Status);
+            Assert.Empty(first.Body);
+            Assert.False(File.Exists(Path.Combine(m_Sub, "a.bin")));
+
+            Response again = Send("DELETEFILE", "/docs/sub/a.bin");
+            Assert.Equal(200, again.Status);
+            Assert.Equal("Fail", again.Text);
+        }
+
+        [Fact]
+        public void RemoveDirRemovesTheEmptyFolder()
+        {
+            Assert.Equal(200, Send("REMOVEDIR", "/docs/sub").Status);
+            Assert.False(Directory.Exists(m_Sub));
+        }
+
+        [Fact]
+        public void GetVDirStatusIsReadyOrNotFound()
+        {
+            Assert.Equal(420, Send("GetVDirStatus", "/docs").Status);
+            Assert.Equal(421, Send("GetVDirStatus", "/nobodys").Status);
+        }
+
+        [Fact]
+        public void UnknownVDirIsNotFound()
+        {
+            Assert.Equal(404, Send("LIST", "/nobodys").Status);
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace GalviTro.Tests
+{
+    public class SystemAppTests : IDisposable
+    {
+        readonly RunningProgram m_Program = new RunningProgram();
+        readonly String m_User = "user" + Guid.NewGuid().ToString("N");
+        readonly String m_Docs = RunningProgram.NewFolder();
+
+        public SystemAppTests()
+        {
+            File.WriteAllText(Path.Combine(m_Docs, "note.txt"), "hello");
+        }
+
+        public void Dispose()
+        {
+            m_Program.Dispose();
+        }
+
+        Response Sys(String Method, byte[] Body, String PluginLocation)
+        {
+            return RunningProgram.Send(Method, "/system", "UserName: " + m_User + "\r\nPluginLocation: " + PluginLocation + "\r\n", Body);
+        }
+
+        Response List(String VDir)
+        {
+            return RunningProgram.Send("LIST", "/spmgr/" + VDir, "UserName: " + m_User + "\r\n");
+        }
+
+        [Fact]
+        public void InitializeServesTheConfiguredDirectory()
+        {
+            Assert.Equal(200, Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)), RunningProgram.PluginLocation).Status);
+
+            Response list = List("docs");
+            Assert.Equal(200, list.Status);
+            Assert.StartsWith("note.txt\t", list.Text);
+        }
+
+        [Fact]
+        public void LoadPluginServesTheUsersDirectoriesAndRefusesWhatIsNoPlugin()
+        {
+            Assert.Equal(200, Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)), RunningProgram.NewFolder()).Status);
+            Assert.Equal(404, List("docs").Status);
+
+            String plugin = Path.Combine(RunningProgram.PluginLocation, "LocalStoragePlugin.dll");
+            Assert.Equal(200, Sys("LoadPlugin", Encoding.UTF8.GetBytes(plugin), "").Status);
+            Assert.StartsWith("note.txt\t", List("docs").Text);
+
+            String sdk = Path.Combine(RunningProgram.PluginLocation, "TallanorSDK.dll");
+            Assert.Equal(500, Sys("LoadPlugin", Encoding.UTF8.GetBytes(sdk), "").Status);
+        }
+
+        [Fact]
+        public void OnConfigChangeServesAnAddedDirectory()
+        {
+            String pics = RunningProgram.NewFolder();
+            File.WriteAllText(Path.Combine(pics, "p.png"), "png");
+            Assert.Equal(200, Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)), RunningProgram.PluginLocation).Status);
+
+            byte[] config = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs), RunningProgram.VDir("pics", pics));
+            Assert.Equal(200, Sys("OnConfigChange", config, RunningProgram.PluginLocation).Status);
+
+            Assert.StartsWith("p.png\t", List("pics").Text);
+            Assert.StartsWith("note.txt\t", List("docs").Text);
+        }
+
+        [Fact]
+        public void UninitializeUnloadsTheUserWhoCanStartAgain()
+        {
+            byte[] config = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs));
+            Assert.Equal(200, Sys("Initialize", config, RunningProgram.PluginLocation).Status);
+
+            Assert.Equal(200, Sys("Uninitialize", null, "").Status);
+            Assert.Equal(404, List("docs").Status);
+            Assert.Equal(200, Sys("Uninitialize", null, "").Status);
+
+            Assert.Equal(200, Sys("Initialize", config, RunningProgram.PluginLocation).Status);
+            Assert.StartsWith("note.txt\t", List("docs").Text);
+        }
+
+        [Fact]
+        public void MistakesAreRefused()
+        {
+            byte[] config = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs));
+            String location = "PluginLocation: " + RunningProgram.PluginLocation + "\r\n";
+
+            Assert.Equal(403, RunningProgram.Send("Initialize", "/system", location, config).Status);
+            Assert.Equal(403, RunningProgram.Send("Initialize", "/system", "UserName: " + m_User + "\r\n", config).Status);
+            Assert.Equal(500, Sys("Initialize", Encoding.UTF8.GetBytes("not xml"), RunningProgram.PluginLocation).Status);
+            Assert.Equal(403, RunningProgram.Send("Uninitialize", "/system", "UserName: nobody\r\n").Status);
+        }
+    }
+}
