@@ -125,4 +125,22 @@ namespace GalviTro.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         }
     }
+
+    // A test with the program started, and a user name and a folder of its own.
+    public abstract class ProgramUserTest : IDisposable
+    {
+        protected readonly RunningProgram m_Program = new RunningProgram();
+        protected readonly String m_User = "user" + Guid.NewGuid().ToString("N");
+        protected readonly String m_Docs = RunningProgram.NewFolder();
+
+        public void Dispose()
+        {
+            m_Program.Dispose();
+        }
+
+        protected Response Send(String Method, String Uri, String Headers = "", byte[] Body = null)
+        {
+            return RunningProgram.Send(Method, Uri, "UserName: " + m_User + "\r\n" + Headers, Body);
+        }
+    }
 }

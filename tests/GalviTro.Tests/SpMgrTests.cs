@@ -4,11 +4,8 @@ using Xunit;
 
 namespace GalviTro.Tests
 {
-    public class SpMgrTests : IDisposable
+    public class SpMgrTests : ProgramUserTest
     {
-        readonly RunningProgram m_Program = new RunningProgram();
-        readonly String m_User = "user" + Guid.NewGuid().ToString("N");
-        readonly String m_Docs = RunningProgram.NewFolder();
         readonly String m_Sub;
 
         public SpMgrTests()
@@ -16,8 +13,8 @@ namespace GalviTro.Tests
             m_Sub = Directory.CreateDirectory(Path.Combine(m_Docs, "sub")).FullName;
             try
             {
-                Response init = RunningProgram.Send("Initialize", "/system", "UserName: " + m_User + "\r\nPluginLocation: "
-                    + RunningProgram.PluginLocation + "\r\n", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)));
+                Response init = Send("Initialize", "/system", "PluginLocation: " + RunningProgram.PluginLocation + "\r\n",
+                    RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)));
                 Assert.Equal(200, init.Status);
             }
             catch
@@ -27,20 +24,10 @@ namespace GalviTro.Tests
             }
         }
 
-        public void Dispose()
-        {
-            m_Program.Dispose();
-        }
-
-        Response Send(String Method, String Uri, String Headers = "", byte[] Body = null)
-        {
-            return RunningProgram.Send(Method, "/spmgr" + Uri, "UserName: " + m_User + "\r\n" + Headers, Body);
-        }
-
         [Fact]
         public void MkcolMakesTheFolder()
         {
-            Assert.Equal(200, Send("MKCOL", "/docs/made").Status);
+            Assert.Equal(200, Send("MKCOL", "/spmgr/docs/made").Status);
             Assert.True(Directory.Exists(Path.Combine(m_Docs, "made")));
         }
 
@@ -50,10 +37,10 @@ namespace GalviTro.Tests
             byte[] data = new byte[3000000];
             new Random(7).NextBytes(data);
 
-            Assert.Equal(201, Send("PUT", "/docs/sub/a.bin", "", data).Status);
+            Assert.Equal(201, Send("PUT", "/spmgr/docs/sub/a.bin", "", data).Status);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_Sub, "a.bin")));
 
-            Assert.Equal(201, Send("PUT", "/docs/sub/empty.bin").Status);
+            Assert.Equal(201, Send("PUT", "/spmgr/docs/sub/empty.bin").Status);
             Assert.Equal(0, new FileInfo(Path.Combine(m_Sub, "empty.bin")).Length);
         }
 
@@ -64,7 +51,7 @@ namespace GalviTro.Tests
             new Random(8).NextBytes(data);
             File.WriteAllBytes(Path.Combine(m_Sub, "a.bin"), data);
 
-            Response get = Send("GET", "/docs/sub/a.bin");
+            Response get = Send("GET", "/spmgr/docs/sub/a.bin");
             Assert.Equal(200, get.Status);
             Assert.Contains("Content-Length: 200000", get.Head);
             Assert.Equal(data, get.Body);
@@ -73,11 +60,11 @@ namespace GalviTro.Tests
         [Fact]
         public void ListGivesALinePerEntryOrEmpty()
         {
-            Assert.Equal("{empty}", Send("LIST", "/docs/sub").Text);
+            Assert.Equal("{empty}", Send("LIST", "/spmgr/docs/sub").Text);
 
             String file = Path.Combine(m_Sub, "a.bin");
             File.WriteAllBytes(file, new byte[3]);
-            String[] fields = Send("LIST", "/docs/sub").Text.Split('\t');
+            String[] fields = Send("LIST", "/spmgr/docs/sub").Text.Split('\t');
             Assert.Equal("a.bin", fields[0]);
             Assert.Equal(((Int32)File.GetAttributes(file)).ToString(), fields[1]);
             Assert.Equal(File.GetLastWriteTimeUtc(file).ToFileTimeUtc().ToString(), fields[3]);
@@ -89,11 +76,11 @@ namespace GalviTro.Tests
         {
             File.WriteAllText(Path.Combine(m_Sub, "a.bin"), "a");
 
-            Assert.Equal(200, Send("MOVE", "/docs/sub/a.bin", "DstUri: /docs/sub/b.bin\r\nOverwrite: True\r\n").Status);
+            Assert.Equal(200, Send("MOVE", "/spmgr/docs/sub/a.bin", "DstUri: /docs/sub/b.bin\r\nOverwrite: True\r\n").Status);
             Assert.False(File.Exists(Path.Combine(m_Sub, "a.bin")));
             Assert.Equal("a", File.ReadAllText(Path.Combine(m_Sub, "b.bin")));
 
-            Assert.Equal(500, Send("MOVE", "/docs/sub/b.bin", "Overwrite: True\r\n").Status);
+            Assert.Equal(500, Send("MOVE", "/spmgr/docs/sub/b.bin", "Overwrite: True\r\n").Status);
         }
 
         [Fact]
@@ -101,12 +88,12 @@ namespace GalviTro.Tests
         {
             File.WriteAllText(Path.Combine(m_Sub, "a.bin"), "a");
 
-            Response first = Send("DELETEFILE", "/docs/sub/a.bin");
+            Response first = Send("DELETEFILE", "/spmgr/docs/sub/a.bin");
             Assert.Equal(200, first.Status);
             Assert.Empty(first.Body);
             Assert.False(File.Exists(Path.Combine(m_Sub, "a.bin")));
 
-            Response again = Send("DELETEFILE", "/docs/sub/a.bin");
+            Response again = Send("DELETEFILE", "/spmgr/docs/sub/a.bin");
             Assert.Equal(200, again.Status);
             Assert.Equal("Fail", again.Text);
         }
@@ -114,21 +101,21 @@ namespace GalviTro.Tests
         [Fact]
         public void RemoveDirRemovesTheEmptyFolder()
         {
-            Assert.Equal(200, Send("REMOVEDIR", "/docs/sub").Status);
+            Assert.Equal(200, Send("REMOVEDIR", "/spmgr/docs/sub").Status);
             Assert.False(Directory.Exists(m_Sub));
         }
 
         [Fact]
         public void GetVDirStatusIsReadyOrNotFound()
         {
-            Assert.Equal(420, Send("GetVDirStatus", "/docs").Status);
-            Assert.Equal(421, Send("GetVDirStatus", "/nobodys").Status);
+            Assert.Equal(420, Send("GetVDirStatus", "/spmgr/docs").Status);
+            Assert.Equal(421, Send("GetVDirStatus", "/spmgr/nobodys").Status);
         }
 
         [Fact]
         public void UnknownVDirIsNotFound()
         {
-            Assert.Equal(404, Send("LIST", "/nobodys").Status);
+            Assert.Equal(404, Send("LIST", "/spmgr/nobodys").Status);
         }
     }
 }

@@ -5,30 +5,21 @@ using Xunit;
 
 namespace GalviTro.Tests
 {
-    public class SystemAppTests : IDisposable
+    public class SystemAppTests : ProgramUserTest
     {
-        readonly RunningProgram m_Program = new RunningProgram();
-        readonly String m_User = "user" + Guid.NewGuid().ToString("N");
-        readonly String m_Docs = RunningProgram.NewFolder();
-
         public SystemAppTests()
         {
             File.WriteAllText(Path.Combine(m_Docs, "note.txt"), "hello");
         }
 
-        public void Dispose()
-        {
-            m_Program.Dispose();
-        }
-
         Response Sys(String Method, byte[] Body, String PluginLocation)
         {
-            return RunningProgram.Send(Method, "/system", "UserName: " + m_User + "\r\nPluginLocation: " + PluginLocation + "\r\n", Body);
+            return Send(Method, "/system", "PluginLocation: " + PluginLocation + "\r\n", Body);
         }
 
         Response List(String VDir)
         {
-            return RunningProgram.Send("LIST", "/spmgr/" + VDir, "UserName: " + m_User + "\r\n");
+            return Send("LIST", "/spmgr/" + VDir);
         }
 
         [Fact]
@@ -90,7 +81,7 @@ namespace GalviTro.Tests
             String location = "PluginLocation: " + RunningProgram.PluginLocation + "\r\n";
 
             Assert.Equal(403, RunningProgram.Send("Initialize", "/system", location, config).Status);
-            Assert.Equal(403, RunningProgram.Send("Initialize", "/system", "UserName: " + m_User + "\r\n", config).Status);
+            Assert.Equal(403, Send("Initialize", "/system", "", config).Status);
             Assert.Equal(500, Sys("Initialize", Encoding.UTF8.GetBytes("not xml"), RunningProgram.PluginLocation).Status);
             Assert.Equal(403, RunningProgram.Send("Uninitialize", "/system", "UserName: nobody\r\n").Status);
         }
