@@ -56,7 +56,7 @@ namespace Tallanor.Plugin
 
         public GladVDirStatus GetVDirStatus(String Uri)
         {
-            String folder = GetLocalPath("/" + Uri.Split('/')[1]);
+            String folder = (String)m_Folders[Uri.Split('/')[1].ToLower()];
             if (folder != null && Directory.Exists(folder))
                 return GladVDirStatus.Ready;
 
@@ -131,7 +131,7 @@ namespace Tallanor.Plugin
         public GladResult DeleteFile(String Uri)
         {
             String path = m_Factory.GetLocalPath(Uri);
-            if (path == null || File.Exists(path) == false)
+            if (File.Exists(path) == false)
                 return GladResult.Fail;
 
             return Run(() => File.Delete(path));
