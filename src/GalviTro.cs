@@ -47,6 +47,11 @@ namespace GalviTro
             m_AppDomain = AppDomain.CreateDomain(UserName);
         }
 
+        public bool CheckPassword(string Password)
+        {
+            return String.Equals(m_Pwd, Password);
+        }
+
         public bool LoadPluginsFromFileSystem(string PluginLocation)
         {
             try
@@ -218,7 +223,7 @@ namespace GalviTro
         {
             try
             {
-                m_VDirList.Add(VDirName.ToLower(), Factory);
+                m_VDirList[VDirName.ToLower()] = Factory;
             }
             catch (System.Exception e)
             {
@@ -428,9 +433,14 @@ namespace GalviTro
                 user = (GladUser)m_Users[UserName];
                 if (user == null)
                 {
-                    user = new GladUser(UserName, Password, PluginLocation);
                     m_Lock.UpgradeToWriterLock(Timeout.Infinite);
-                    m_Users.Add(UserName, user);
+                    // The upgrade lets another thread add the user first.
+                    user = (GladUser)m_Users[UserName];
+                    if (user == null)
+                    {
+                        user = new GladUser(UserName, Password, PluginLocation);
+                        m_Users.Add(UserName, user);
+                    }
                     m_Lock.ReleaseWriterLock();
                 }
                 else m_Lock.ReleaseReaderLock();
@@ -444,6 +454,8 @@ namespace GalviTro
             m_Lock.AcquireReaderLock(Timeout.Infinite);
             {
                 user = (GladUser)m_Users[UserName];
+                if (user != null && user.CheckPassword(Password) == false)
+                    user = null;
             }
             m_Lock.ReleaseReaderLock();
 

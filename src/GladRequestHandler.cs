@@ -200,13 +200,20 @@ namespace GalviTro
                 {
                     int FirstIndexOfSpace = line.IndexOf(' ');
 
-                    int LastSpaceIndex = line.IndexOf("HTTP/1.1");
+                    int LastSpaceIndex = line.LastIndexOf(' ');
 
                     Index = FirstIndexOfSpace;
 
                     m_Method = line.Substring(0, Index);
 
                     m_Uri = line.Substring(Index + 1, LastSpaceIndex - Index - 1);
+
+                    Index = m_Uri.IndexOf('?');
+                    if (Index != -1)
+                    {
+                        m_QueryStrFields = HttpUtility.ParseQueryString(m_Uri.Substring(Index + 1));
+                        m_Uri = m_Uri.Substring(0, Index);
+                    }
 
                     m_AppName = m_Uri.Substring(1);                    
                     Index = m_AppName.IndexOf('/');
@@ -228,10 +235,6 @@ namespace GalviTro
                         return;
 
                     m_CurrentApp = AppFactory.CreateNewWebAppHandler();
-
-                    Index = m_Uri.IndexOf('?');
-                    if (Index != -1)
-                        m_QueryStrFields = HttpUtility.ParseQueryString(m_Uri.Substring(Index + 1));
                 }
                 else if (Index != -1)
                 {
@@ -324,7 +327,7 @@ namespace GalviTro
 
             String StatusMsg = "Unknown";
 
-            DateTime timeStamp = new DateTime();
+            DateTime timeStamp = DateTime.UtcNow;
 
             GladResult sendResult = GladResult.Fail;
 

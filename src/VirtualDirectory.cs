@@ -76,6 +76,9 @@ namespace GalviTro
             if (m_SafeCardId.Equals(VDir.SafeCardId, StringComparison.OrdinalIgnoreCase) == false)
                 return false;
 
+            if (m_VDirCfg.Count != VDir.m_VDirCfg.Count || m_SafeCardCfg.Count != VDir.m_SafeCardCfg.Count)
+                return false;
+
             foreach (String key in m_VDirCfg.Keys)
             {
                 String valuePm = m_VDirCfg[key];

@@ -192,7 +192,10 @@ namespace GalviTro.WebApps
             {
                 user = MiniWebSvr.InitUser(UserName, null, PluginLocation);
                 if (user == null)
+                {
+                    m_Context.SendResponse(403, 0, null, 0, true);
                     return true;
+                }
             }
 
             string strParsedConfig = Encoding.UTF8.GetString(m_ReadDataBuffer, 0, m_ReadDataSize);

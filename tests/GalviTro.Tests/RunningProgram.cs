@@ -81,14 +81,14 @@ namespace GalviTro.Tests
         }
 
         // Headers: "Name: value" lines, each ending in \r\n. The program closes the connection after each answer.
-        public static Response Send(String Method, String Uri, String Headers, byte[] Body = null)
+        public static Response Send(String Method, String Uri, String Headers, byte[] Body = null, String Version = "HTTP/1.1")
         {
             Body = Body ?? new byte[0];
             using (TcpClient client = new TcpClient("127.0.0.1", 10234))
             {
                 client.ReceiveTimeout = 30000;
                 NetworkStream stream = client.GetStream();
-                byte[] head = Encoding.UTF8.GetBytes(Method + " " + Uri + " HTTP/1.1\r\nHost: 127.0.0.1\r\n" + Headers
+                byte[] head = Encoding.UTF8.GetBytes(Method + " " + Uri + " " + Version + "\r\nHost: 127.0.0.1\r\n" + Headers
                     + "Content-Length: " + Body.Length + "\r\n\r\n");
                 stream.Write(head, 0, head.Length);
                 // The body comes in a later piece, as from a client that waits for "100 Continue".

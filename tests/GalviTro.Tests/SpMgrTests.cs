@@ -81,6 +81,10 @@ namespace GalviTro.Tests
             Assert.Equal("a", File.ReadAllText(Path.Combine(m_Sub, "b.bin")));
 
             Assert.Equal(500, Send("MOVE", "/spmgr/docs/sub/b.bin", "Overwrite: True\r\n").Status);
+
+            // DstUri and Overwrite may come in the query, each part encoded on its own.
+            Assert.Equal(200, Send("MOVE", "/spmgr/docs/sub/b.bin?DstUri=%2Fdocs%2Fsub%2Fc%26d%253F.bin&Overwrite=True").Status);
+            Assert.Equal("a", File.ReadAllText(Path.Combine(m_Sub, "c&d%3F.bin")));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GalviTro.Tests
@@ -25,7 +26,13 @@ namespace GalviTro.Tests
         [Fact]
         public void InitializeServesTheConfiguredDirectory()
         {
-            Assert.Equal(200, Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)), RunningProgram.PluginLocation).Status);
+            // Several connections at once may be the first to initialize the user.
+            Task<Response>[] inits = new Task<Response>[4];
+            for (Int32 i = 0; i < inits.Length; i++)
+                inits[i] = Task.Factory.StartNew(() => Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)),
+                    RunningProgram.PluginLocation), TaskCreationOptions.LongRunning);
+            foreach (Task<Response> init in inits)
+                Assert.Equal(200, init.Result.Status);
 
             Response list = List("docs");
             Assert.Equal(200, list.Status);
@@ -47,16 +54,19 @@ namespace GalviTro.Tests
         }
 
         [Fact]
-        public void OnConfigChangeServesAnAddedDirectory()
+        public void OnConfigChangeServesAnAddedDirectoryOrSetting()
         {
             String pics = RunningProgram.NewFolder();
             File.WriteAllText(Path.Combine(pics, "p.png"), "png");
-            Assert.Equal(200, Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)), RunningProgram.PluginLocation).Status);
+            String more = RunningProgram.VDir("more", pics);
+            byte[] first = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs), more.Replace("<LocalPath>" + pics + "</LocalPath>", ""));
+            Assert.Equal(200, Sys("Initialize", first, RunningProgram.PluginLocation).Status);
 
-            byte[] config = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs), RunningProgram.VDir("pics", pics));
+            byte[] config = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs), RunningProgram.VDir("pics", pics), more);
             Assert.Equal(200, Sys("OnConfigChange", config, RunningProgram.PluginLocation).Status);
 
             Assert.StartsWith("p.png\t", List("pics").Text);
+            Assert.StartsWith("p.png\t", List("more").Text);
             Assert.StartsWith("note.txt\t", List("docs").Text);
         }
 
