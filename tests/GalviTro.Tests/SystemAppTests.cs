@@ -27,10 +27,10 @@ namespace GalviTro.Tests
         public void InitializeServesTheConfiguredDirectory()
         {
             // Several connections at once may be the first to initialize the user.
+            byte[] config = RunningProgram.Config(RunningProgram.VDir("docs", m_Docs));
             Task<Response>[] inits = new Task<Response>[4];
             for (Int32 i = 0; i < inits.Length; i++)
-                inits[i] = Task.Factory.StartNew(() => Sys("Initialize", RunningProgram.Config(RunningProgram.VDir("docs", m_Docs)),
-                    RunningProgram.PluginLocation), TaskCreationOptions.LongRunning);
+                inits[i] = Task.Factory.StartNew(() => Sys("Initialize", config, RunningProgram.PluginLocation), TaskCreationOptions.LongRunning);
             foreach (Task<Response> init in inits)
                 Assert.Equal(200, init.Result.Status);
 
