@@ -126,7 +126,7 @@ namespace GalviTro
         private ArrayList m_VDirCfgList;
         private uint m_VersionNo = 1;
 
-        public GladResult Initailize(XmlDocument ConfigDocument)
+        public GladResult Initialize(XmlDocument ConfigDocument)
         {
             LoadConfigDoc(ConfigDocument);
 

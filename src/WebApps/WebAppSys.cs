@@ -138,7 +138,7 @@ namespace GalviTro.WebApps
             {
                 ConfigDocument.LoadXml(strParsedConfig);
 
-                user.VDirMgr.Initailize(ConfigDocument);
+                user.VDirMgr.Initialize(ConfigDocument);
 
                 user.LoadPluginsFromFileSystem(PluginLocation);
             }
