@@ -259,23 +259,23 @@ namespace GalviTro
 
             foreach (IStoragePluginFactory pluginFactory in PluginArray)
             {
-                ArrayList vdirtList = new ArrayList();
+                ArrayList vdirList = new ArrayList();
                 foreach (VirtualDirectory vdInstance in m_VDirCfgList)
                 {
                     if (vdInstance.Version == m_VersionNo)
                     {
                         if (vdInstance.ProviderId.Equals(pluginFactory.ProviderId, StringComparison.OrdinalIgnoreCase) == true)
                         {
-                            vdirtList.Add(vdInstance);
+                            vdirList.Add(vdInstance);
                             RegitserVDirPluginFactory(vdInstance.VDirName, pluginFactory);
                         }
                     }
                 }
 
-                if (vdirtList.Count == 0)
+                if (vdirList.Count == 0)
                     continue;
 
-                pluginFactory.OnConfigChange(vdirtList);
+                pluginFactory.OnConfigChange(vdirList);
             }
 
             return true;
@@ -283,7 +283,7 @@ namespace GalviTro
 
         public GladResult ConfigVDirForPluginFactory(IStoragePluginFactory PluginFactory)
         {
-            ArrayList vdirtList = new ArrayList();
+            ArrayList vdirList = new ArrayList();
 
             if (m_VDirCfgList != null)
             {
@@ -291,13 +291,13 @@ namespace GalviTro
                 {
                     if (vdInstance.ProviderId.Equals(PluginFactory.ProviderId, StringComparison.OrdinalIgnoreCase) == true)
                     {
-                        vdirtList.Add(vdInstance);
+                        vdirList.Add(vdInstance);
                         RegitserVDirPluginFactory(vdInstance.VDirName, PluginFactory);
                     }
                 }
             }
 
-            GladResult result = PluginFactory.Initialize(vdirtList, this);
+            GladResult result = PluginFactory.Initialize(vdirList, this);
             return result;
         }
     }

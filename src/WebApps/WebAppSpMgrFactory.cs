@@ -16,16 +16,16 @@ namespace GalviTro.WebApps
 
         public IStoragePluginFactory GetStoragePluginFactory(IGladRequestContext Context)
         {
-            String vendor = GetAppNameFromUri(Context.Uri);
+            String vdirName = GetVDirNameFromUri(Context.Uri);
             String username = Context.GetRequestHdr("UserName");
-            if (username == null || vendor == null)
+            if (username == null || vdirName == null)
                 return null;
 
             GladUser user = MiniWebSvr.GetUser(username, null);
             if (user == null)
                 return null;
 
-            return user.VDirMgr.GetVDirPluginFactory(vendor);
+            return user.VDirMgr.GetVDirPluginFactory(vdirName);
 
         }
 
@@ -39,7 +39,7 @@ namespace GalviTro.WebApps
             return (IStoragePluginRequestHandler)StorageP.CreateNewRequestHandler(Ctx);
         }
 
-        private String GetAppNameFromUri(String Uri)
+        private String GetVDirNameFromUri(String Uri)
         {
             // It starts with "/", make the parse simple
             String UriTemp = Uri.Substring(1);
