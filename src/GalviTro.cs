@@ -84,21 +84,18 @@ namespace GalviTro
                 IStoragePluginFactory StoragePluginFactory = (IStoragePluginFactory)m_PluginList[PluginAssemblyName.ToLower()];
                 if (StoragePluginFactory == null)
                 {
-                    #region
                     IStoragePluginModule StoragePluginModule = (IStoragePluginModule)m_AppDomain.CreateInstanceFrom(PluginAssemblyName, "Tallanor.Plugin.StoragePluginModule").Unwrap();
                     StoragePluginFactory = StoragePluginModule.GetStoragePluginFactory();
 
                     m_PluginList.Add(PluginAssemblyName.ToLower(), StoragePluginFactory);
                     m_PluginArray.Add(StoragePluginFactory);
-                    #endregion
                 }
 
                 GladResult result = m_VDirManager.ConfigVDirForPluginFactory(StoragePluginFactory);
                 return result.Succeeded == true;
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
-                string Stack = e.StackTrace;
                 return false;
             }
         }
@@ -391,7 +388,7 @@ namespace GalviTro
                 MiniWebSvr svrInstance = (MiniWebSvr)ar.AsyncState;
                 TcpClient client = svrInstance.m_Listener.EndAcceptTcpClient(ar);
 
-                svrInstance.m_Listener.BeginAcceptTcpClient(new AsyncCallback(OnAcceptNewConnection), (object)svrInstance);
+                svrInstance.m_Listener.BeginAcceptTcpClient(new AsyncCallback(OnAcceptNewConnection), svrInstance);
 
                 GladRequestHandler requestHandler = new GladRequestHandler(client, svrInstance);
                 ThreadStart newthread = new ThreadStart(requestHandler.ParseIncomingData);
@@ -482,7 +479,7 @@ namespace GalviTro
                 return;
 
             svr.Start();
-            termination.WaitOne(-1, false);
+            termination.WaitOne(Timeout.Infinite, false);
         }
     }
     #endregion

@@ -175,15 +175,13 @@ namespace GalviTro
 
         private void ParseRequestHdr()
         {
-            StringBuilder Hdr = new StringBuilder();
             String strHdr = null;
             char[] separator = new char[]{'\r', '\n'};
             String[] Headers = null;
 
             if (m_LastSearchSize < 5)
                 return;
-            Hdr.AppendFormat("{0}", Encoding.UTF8.GetString(m_ReadDataBuffer, 0, m_LastSearchSize - 4));
-            strHdr = Hdr.ToString();
+            strHdr = Encoding.UTF8.GetString(m_ReadDataBuffer, 0, m_LastSearchSize - 4);
 
             Headers = strHdr.Split(separator);
             foreach(String line in Headers)

@@ -36,7 +36,7 @@ namespace GalviTro.WebApps
             if (StorageP == null)
                 return null;
 
-            return (IStoragePluginRequestHandler)StorageP.CreateNewRequestHandler(Ctx);
+            return StorageP.CreateNewRequestHandler(Ctx);
         }
 
         private String GetVDirNameFromUri(String Uri)
